@@ -30,8 +30,9 @@ if (-not $file) { throw (Text 'Google 雲端硬碟裡沒有備份。' 'There is 
 Invoke-WebRequest "$drive/drive/v3/files/$($file.id)?alt=media" -Headers $headers -OutFile $SessionBackupPath -UseBasicParsing
 
 $trips = foreach ($trip in (Get-Content -LiteralPath $SessionBackupPath -Raw -Encoding UTF8 | ConvertFrom-Json).trips) {
-    $times = @($trip.points | ForEach-Object { ([datetime]$_.time).ToUniversalTime().ToString('s') + 'Z' })
-    [pscustomobject]@{ id = $trip.id; name = $trip.name; firstPointTime = "$($times[0])"; pointCount = $times.Count }
+    $points = @($trip.points)
+    $first = if ($points) { ([datetime]$points[0].time).ToUniversalTime().ToString('s') + 'Z' }
+    [pscustomobject]@{ id = $trip.id; name = $trip.name; firstPointTime = "$first"; pointCount = $points.Count }
 }
 if ($OutputPath) { ConvertTo-Json -InputObject @($trips) | Set-Content -LiteralPath $OutputPath -Encoding UTF8 }
 $trips | ForEach-Object { $_.PSObject.Properties.Value -join ',' }
