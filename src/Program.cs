@@ -1,13 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using System.Data;
-using System.Data.SqlClient;
 using System.Diagnostics;
-using System.Management.Automation;
-using System.Security;
-using System.Security.Principal;
-using System.Windows.Forms;
 
 namespace GpsPhotoTagger
 {

@@ -20,7 +20,7 @@ $list = [Windows.Forms.ListView]@{ Dock = 'Fill'; View = 'Details' }
 $status = [Windows.Forms.Label]@{ Dock = 'Bottom' }
 $form.Controls.AddRange(@($list, $panel, $status))
 function Add-Control([string]$type, [string]$text, [int]$width = 120, [bool]$break, [string]$label) {
-    if ($label) { $panel.Controls.Add(([Windows.Forms.Label]@{ Text = $label })) }
+    if ($label) { $panel.Controls.Add([Windows.Forms.Label]@{ Text = $label }) }
     $control = New-Object "Windows.Forms.$type" -Property @{ Text = $text; Width = $width }
     $panel.Controls.Add($control)
     $panel.SetFlowBreak($control, $break)
